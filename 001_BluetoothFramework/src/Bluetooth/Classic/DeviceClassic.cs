@@ -44,6 +44,16 @@ namespace BluetoothFramework.Bluetooth.Classic
         }
 
         /// <summary>
+        /// Reports Connecting and starts the connect chain by resolving the device from its address;
+        /// OnDeviceResolved carries it on.
+        /// </summary>
+        public void Connect()
+        {
+            InternalOnConnectStatusChanged(ConnectStatus.Connecting);
+            BluetoothDevice.FromBluetoothAddressAsync(Address).Completed = OnDeviceResolved;
+        }
+
+        /// <summary>
         /// Step one of the connect chain: resolve the device, request access, find RFCOMM services,
         /// open the socket. Each failure sets Error and closes.
         /// </summary>

@@ -106,6 +106,59 @@ namespace BluetoothFramework.Bluetooth.LE
             OnConnectStatusChanged?.Invoke(this, newStatus);
         }
 
+        private void Device_ConnectionStatusChanged(BluetoothLEDevice sender, object args)
+        {
+            // Only Connected and Disconnected are mapped; any other state leaves the status as it
+            // is.
+            if (sender.ConnectionStatus == BluetoothConnectionStatus.Connected)
+            {
+                InternalOnConnectStatusChanged(ConnectStatus.Connected);
+            }
+            else if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
+            {
+                InternalOnConnectStatusChanged(ConnectStatus.Disconnect);
+            }
+        }
+
+        /// <summary>
+        /// Ends the link the connect chain made. The handlers are let go first, so the link's own
+        /// Disconnected never arrives: Disconnect is reported here, unless the chain ended in Error.
+        /// </summary>
+        public void Close()
+        {
+            _isClose = true;
+            // Releases any Write blocked in its 5 s wait; it then sees _isClose and returns false.
+            _writePauseHandler.Set();
+
+            if (ReadChar != null)
+            {
+                ReadChar.ValueChanged -= ReadChar_ValueChanged;
+            }
+            ReadChar = null;
+            WriteChar = null;
+
+            _dataWriter?.Dispose();
+            _dataWriter = null;
+
+            GattService?.Dispose();
+            GattService = null;
+
+            if (_device != null)
+            {
+                _device.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
+                _device.Dispose();
+                _device = null;
+            }
+
+            if (ConnectStatus != ConnectStatus.Error)
+            {
+                InternalOnConnectStatusChanged(ConnectStatus.Disconnect);
+            }
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+
         private void FindService()
         {
             InternalOnConnectStatusChanged(ConnectStatus.Connecting);
@@ -126,6 +179,14 @@ namespace BluetoothFramework.Bluetooth.LE
                             // Only the first matching profile is used for each service.
                             break;
                         }
+                    }
+
+                    // A device offering none of the known profiles, or none at all because it
+                    // could not be reached, counts as a connection error.
+                    if (GattService == null)
+                    {
+                        InternalOnConnectStatusChanged(ConnectStatus.Error);
+                        Close();
                     }
                 }
                 else
