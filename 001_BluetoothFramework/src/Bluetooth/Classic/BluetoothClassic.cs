@@ -36,8 +36,8 @@ namespace BluetoothFramework.Bluetooth.Classic
         private System.Timers.Timer _timeoutTimer;
 
         /// <summary>
-        /// Addresses already reported. It is never cleared, so a device found in one scan is not
-        /// reported again in later scans of this instance.
+        /// Addresses already reported in the current scan; cleared when a scan starts, so every
+        /// device is reported again in a new scan.
         /// </summary>
         private HashSet<UInt64> address;
 
@@ -119,6 +119,7 @@ namespace BluetoothFramework.Bluetooth.Classic
             {
                 return false;
             }
+            address.Clear();
             // Drops any earlier timer so only one timeout is ever pending.
             if (_timeoutTimer != null)
             {

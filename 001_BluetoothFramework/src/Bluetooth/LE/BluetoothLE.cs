@@ -37,7 +37,7 @@ namespace BluetoothFramework.Bluetooth.LE
 
         /// <summary>
         /// Addresses already reported by this scanner; advertisements repeat many times, so this
-        /// stops duplicates within a scan.
+        /// stops duplicates within a scan. Cleared when a scan starts.
         /// </summary>
         private readonly HashSet<ulong> address;
         private void _watcher_Received(BluetoothLEAdvertisementWatcher sender,
@@ -81,6 +81,7 @@ namespace BluetoothFramework.Bluetooth.LE
                 return false;
             }
 
+            address.Clear();
             // Drops a timer left over from an earlier scan so it cannot stop this new one early.
             if (_timeoutTimer != null)
             {
@@ -113,12 +114,8 @@ namespace BluetoothFramework.Bluetooth.LE
 
             _watcher.Stop();
 
-            // The address list is cleared only when a timer exists, so scans started with no
-            // timeout keep their list after stopping.
             if (_timeoutTimer != null)
             {
-                address.Clear();
-
                 _timeoutTimer.Stop();
                 _timeoutTimer.Dispose();
                 _timeoutTimer = null;
