@@ -31,7 +31,7 @@ namespace WinRTStandIn
         /// <summary>The stand-in radio's own address, the first address in a classic device id.</summary>
         public const string RadioAddress = "00:00:00:00:00:00";
 
-        public string Radio { get; set; } = "on";
+        public string Radio { get; set; } = "none";
         public List<DeviceEntry> Devices { get; set; } = new List<DeviceEntry>();
 
         /// <summary>Read on every query, so a changed file is seen at once.</summary>
@@ -40,7 +40,7 @@ namespace WinRTStandIn
             var path = Environment.GetEnvironmentVariable("BLUETOOTH_STANDIN");
             if (string.IsNullOrEmpty(path))
             {
-                return new DevicesFile { Radio = "none" };
+                return new DevicesFile();
             }
             return JsonSerializer.Deserialize<DevicesFile>(File.ReadAllText(path),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
