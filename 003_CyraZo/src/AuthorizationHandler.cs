@@ -552,7 +552,7 @@ namespace CyraZo
             return CheckAuthorizationValid();
         }
 
-        private string api_url = "https://license-api.example";
+        private string api_url = Environment.GetEnvironmentVariable("CYRAZO_LICENSE_API") ?? "https://license-api.example";
         
         private string _lic_folderName = "bratezo";
 
