@@ -18,9 +18,6 @@ using CyraZo.IO;
 
 namespace CyraZo
 {
-    public delegate void OnAdditionalInfoEvent(bool result, string additionalInfo);
-    public delegate void OnRegisterResultEvent(bool result);
-
     public class AuthorizationHandler
     {
         public const string ProductId = "YOUR_PRODUCT_ID";

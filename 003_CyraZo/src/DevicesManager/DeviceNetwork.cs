@@ -2,7 +2,6 @@ using CyraZo.Data;
 using CyraZo.DeviceIO;
 using CyraZo.Extensions;
 using CyraZo.Reporter;
-using CyraZo.TransferManager;
 using CyraZo.Types;
 using System;
 using System.Net;

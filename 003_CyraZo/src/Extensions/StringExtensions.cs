@@ -39,7 +39,7 @@ namespace CyraZo.Extensions
         /// </summary>
         /// <returns></returns>
         public static CodeLineType GetLineType(this string line, int oNumLenType, string startMark = null, string endMark = null,
-            ResolveType usingConfig = ResolveType.General)
+            ResolveType resolveType = ResolveType.General)
         {
             // A null mark falls back to "%", while an empty string stays empty and turns off that
             // mark check below.
@@ -59,7 +59,7 @@ namespace CyraZo.Extensions
                 // Order matters: mark checks come before GOTO, O number, N number and plain
                 // statements, so a line matching several patterns takes the first type. For
                 // example, "%O1234" is StartEndMark and never O_Number.
-                if (usingConfig == ResolveType.Okuma)
+                if (resolveType == ResolveType.Okuma)
                 {
                     //$開頭
                     if (!string.IsNullOrEmpty(startMark) && Regex.IsMatch(line, $"\\$(O(\\d{{1,}}).+)\\s{{0,}}{startMark}"))
@@ -113,7 +113,7 @@ namespace CyraZo.Extensions
                 // This branch mirrors the one above, except that O numbers are limited to 1 to 4
                 // digits.
                 line = Regex.Replace(line, "\\([^\\(\\)]+\\)", "");
-                if (usingConfig == ResolveType.Okuma)
+                if (resolveType == ResolveType.Okuma)
                 {
                     //$開頭
                     if (!string.IsNullOrEmpty(startMark) && Regex.IsMatch(line, $"\\$(O(\\d{{1,4}}).+)\\s{{0,}}{startMark}"))

@@ -8,8 +8,6 @@ using CyraZo.Reporter;
 using CyraZo.Tools;
 using CyraZo.Types;
 using CyraZo.Extensions;
-using CyraZo.Resources.Languages;
-using CyraZo.Resources.Definition;
 using CyraZo.ViewModels.DNC;
 using System.IO.Ports;
 

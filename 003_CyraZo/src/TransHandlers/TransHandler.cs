@@ -1,14 +1,6 @@
 using CyraZo.DeviceIO;
-using CyraZo.Exceptions;
-using CyraZo.Excellons;
-using CyraZo.HeidenhainProgram;
-using CyraZo.NCWork;
-using CyraZo.OkumaLanguage;
 using CyraZo.Types;
 using CyraZo.Extensions;
-using CyraZo.Settings;
-using CyraZo.UILogUtil;
-using CyraZo.Utils;
 
 namespace CyraZo.TransHandlers
 {
