@@ -43,4 +43,11 @@ namespace CyraZo.Annotations {
         /// </summary>
         WithMembers = Itself | Members,
     }
+
+    /// <summary>
+    /// Marks a method that raises PropertyChanged for the property named by its argument.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute {
+    }
 }
