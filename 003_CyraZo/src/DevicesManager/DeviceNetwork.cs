@@ -4,9 +4,11 @@ using CyraZo.Extensions;
 using CyraZo.Reporter;
 using CyraZo.Types;
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace CyraZo.DevicesManager
 {
@@ -87,6 +89,7 @@ namespace CyraZo.DevicesManager
                 if (client.Connected)
                 {
                     DeviceStatus = DeviceStatus.Connected;
+                    new Thread(() => ReadStream(client)) { IsBackground = true }.Start();
                 }
                 else
                 {
@@ -96,6 +99,25 @@ namespace CyraZo.DevicesManager
             else
             {
                 DeviceStatus = DeviceStatus.Disconnect;
+            }
+        }
+
+        /// <summary>
+        /// Raises OnDataReceived with each chunk read, until the peer or Close ends the stream.
+        /// </summary>
+        private void ReadStream(TcpClient client)
+        {
+            var buffer = new byte[1024];
+            try
+            {
+                var stream = client.GetStream();
+                int length;
+                while ((length = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    OnDataReceived?.Invoke(buffer.Take(length).ToArray(), true);
+            }
+            catch
+            {
+                // ignored: Close ends the read this way
             }
         }
 
