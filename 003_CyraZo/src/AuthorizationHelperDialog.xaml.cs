@@ -127,9 +127,10 @@ namespace CyraZo
             {
                 ApplyWithIndex(s.GoNext);
             }
-            else if (radioRemove.IsChecked == true)
+            else if (radioRemove.IsChecked == true || radioTransfer.IsChecked == true)
             {
-                // Removal jumps straight to index 3 and skips the serial and response pages.
+                // Removal, and a transfer, which starts with removing the licence here, jump
+                // straight to index 3 and skip the serial and response pages.
                 ApplyWithIndex(3);
             }
         }
