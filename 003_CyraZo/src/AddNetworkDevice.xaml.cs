@@ -31,7 +31,8 @@ namespace CyraZo
         public AddNetworkDevice()
         {
             InitializeComponent();
-            this.DataContext = this;
+            // Bound once the window loads, so the IP and Port an edit sets after construction show.
+            this.Loaded += (sender, e) => this.DataContext = this;
         }
 
         private void Test_Click(object sender, RoutedEventArgs e)
