@@ -1,3 +1,5 @@
+using CyraZo.Data;
+using CyraZo.Extensions;
 using CyraZo.Types;
 
 namespace CyraZo.ViewModels.Receive
@@ -15,6 +17,24 @@ namespace CyraZo.ViewModels.Receive
         public ReceiveCode(string code)
         {
             _code = code;
+        }
+
+        /// <summary>
+        /// A program as ReceivingHandler completes it: O number and comment read from its text,
+        /// saved under the Okuma file name when there is one, else under the comment or the O
+        /// number as FileSaveNameType says.
+        /// </summary>
+        public static ReceiveCode FromProgram(string code, string specialFileName, Configs configs)
+        {
+            var received = new ReceiveCode(code)
+            {
+                ONumber = code.GetONumber(configs.ProgramNumberLengthType),
+                Comment = code.GetComment(configs.ProgramNumberLengthType, configs.AdvanceCommentExtract)
+            };
+            received.FileName = !string.IsNullOrEmpty(specialFileName) ? specialFileName.Trim()
+                : configs.FileSaveNameType == 2 && received.Comment != "" ? received.Comment
+                : $"O{received.ONumber:0000}";
+            return received;
         }
 
         public string GetCode() => _code;
