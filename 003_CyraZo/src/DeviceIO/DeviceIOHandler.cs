@@ -136,7 +136,6 @@ namespace CyraZo.DeviceIO
                         sendingFlowControl.Set();
                     }
 
-                    startSending = true;
                     skipFlowControl = false;
 
                     while (!_writeQueue.IsEmpty) _writeQueue.TryDequeue(out _);
@@ -144,6 +143,9 @@ namespace CyraZo.DeviceIO
                     _deviceManager.ResetAllBuffer();
                 }
 
+                // Set on every write, so each batch drained raises OnWriteQueueEmpty, as DNC's
+                // next batch needs.
+                startSending = true;
                 _writeQueue.Enqueue(new SendingQueueData(index, data, end));
                 _isSendingLocker.Set();
             }
