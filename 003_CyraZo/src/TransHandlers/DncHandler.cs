@@ -198,6 +198,10 @@ public class DncHandler : IDisposable
                         stopMark = stopMark.Select(x => x.ASCIIToEIA()).ToArray();
                     }
 
+                    // Off RS232 the mark takes the same software parity as the lines before it.
+                    if (currentDeviceType != DeviceType.RS232 && configs.SoftwareParityCheck && configs.Parity is 1 or 2)
+                        _parityTools.AppendParityAndMask(ref stopMark, stopMark.Length, configs.Parity == 1 ? Parity.Odd : Parity.Even);
+
                     // The mark gets the index after the last line so indexes stay in order.
                     var stopMarkCode = new DNCSendCode(endCode.Index + 1, "%", stopMark);
                     ret.Add(stopMarkCode);
