@@ -199,8 +199,8 @@ public class DncHandler : IDisposable
                     }
 
                     // Off RS232 the mark takes the same software parity as the lines before it.
-                    if (currentDeviceType != DeviceType.RS232 && configs.SoftwareParityCheck && configs.Parity is 1 or 2)
-                        _parityTools.AppendParityAndMask(ref stopMark, stopMark.Length, configs.Parity == 1 ? Parity.Odd : Parity.Even);
+                    if (currentDeviceType != DeviceType.RS232 && configs.SoftwareParityCheck)
+                        _parityTools.AppendParityAndMask(ref stopMark, stopMark.Length, (Parity) configs.Parity);
 
                     // The mark gets the index after the last line so indexes stay in order.
                     var stopMarkCode = new DNCSendCode(endCode.Index + 1, "%", stopMark);
