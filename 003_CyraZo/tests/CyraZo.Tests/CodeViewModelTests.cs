@@ -1,6 +1,4 @@
-using System.IO;
 using CyraZo.Data;
-using CyraZo.IO;
 using CyraZo.ViewModels.Receive;
 using CyraZo.ViewModels.Send;
 using Xunit;
@@ -8,39 +6,20 @@ using Xunit;
 namespace CyraZo.Tests
 {
     /// <summary>
-    /// Runs alone, because these tests set the shared settings that every Configs reads.
-    /// </summary>
-    [CollectionDefinition(nameof(SharedSettings), DisableParallelization = true)]
-    public class SharedSettings
-    {
-    }
-
-    /// <summary>
     /// The main window's list entries: a file picked to send, a program received.
     /// </summary>
-    [Collection(nameof(SharedSettings))]
     public class CodeViewModelTests
     {
-        private readonly Configs _configs;
-
-        public CodeViewModelTests()
-        {
-            ConfigIO.Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            _configs = new Configs();
-            Configs.SettingModel.ProgramNumberLengthType = 1;
-            Configs.SettingModel.ResolverConfig = 1;
-        }
+        private readonly Configs _configs = new Configs();
 
         [Theory]
         [InlineData("%\r\nO0012 (PART A)\r\nG00 X0\r\nM30\r\n%\r\n", 2, 12, "PART A")]
         [InlineData("% (NO NUMBER)\r\nG00 X0\r\nM30\r\n%\r\n", 1, 0, "NO NUMBER")]
         public void SendCode_FromFile_ReadsNumberAndComment(string text, int commentType, int number, string comment)
         {
-            Configs.SettingModel.CommentExtractType = commentType;
-            var file = new FileInfo(Path.GetTempFileName());
-            File.WriteAllText(file.FullName, text);
+            TestEnvironment.Settings(m => m.CommentExtractType = commentType);
 
-            var code = SendCode.FromFile(file, _configs);
+            var code = SendCode.FromFile(TestEnvironment.NcFile(text), _configs);
 
             Assert.Equal((uint)number, code.ONumber);
             Assert.Equal(code.ONumber, code.AfterONumber);
@@ -53,7 +32,7 @@ namespace CyraZo.Tests
         [InlineData("$O12 PART %\r\nG01 X1.\r\n%", "O12 PART ", 1, 12, "O12 PART")]
         public void ReceiveCode_FromProgram_NamesTheFile(string code, string okumaName, int nameType, int number, string fileName)
         {
-            Configs.SettingModel.FileSaveNameType = nameType;
+            TestEnvironment.Settings(m => m.FileSaveNameType = nameType);
 
             var received = ReceiveCode.FromProgram(code, okumaName, _configs);
 

@@ -35,6 +35,8 @@ namespace CyraZo.Tests
             var io = new DeviceIOHandler();
             io.OnDeviceStatusChanged += statuses.Enqueue;
             io.OnTransStatusChanged += trans.Enqueue;
+            var emptied = 0;
+            io.OnWriteQueueEmpty += () => Interlocked.Increment(ref emptied);
 
             Assert.True(io.StartHandleDevice(DeviceType.Network, "127.0.0.1:" + ((IPEndPoint) listener.LocalEndpoint).Port));
             io.Connect();
@@ -55,6 +57,7 @@ namespace CyraZo.Tests
 
             io.Write(0, false, false, Encoding.ASCII.GetBytes("G1\r\n"));
             Arrives("G1\r\n");
+            Until(() => emptied == 1);
 
             io.Write(1, true, false, Encoding.ASCII.GetBytes("G2\r\n"));
             Until(() => trans.Contains(TransmissionStatus.Abort));
@@ -70,6 +73,7 @@ namespace CyraZo.Tests
             Assert.Equal(0, peer.Available);
             stream.WriteByte(0x11);
             Arrives("G3\r\n");
+            Until(() => emptied == 2);
 
             io.Close();
             Assert.Equal(DeviceStatus.Disconnect, statuses.Last());
