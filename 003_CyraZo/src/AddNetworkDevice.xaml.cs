@@ -12,7 +12,7 @@ namespace CyraZo
     /// </summary>
     public partial class AddNetworkDevice : Window
     {
-        public string IP { get; set; }
+        public string IP { get; set; } = "";
 
         public bool IsEditMode
         {
@@ -46,6 +46,7 @@ namespace CyraZo
             catch
             {
                 MessageBox.Show(string.Format("MsgTestConnectFailedWithIP".L(), IP, Port, "\n"), "TitleError".L(), MessageBoxButton.OK, MessageBoxImage.Error);
+                this.btnTestConnection.IsEnabled = true;
             }
         }
 
@@ -54,7 +55,8 @@ namespace CyraZo
             TcpClient tcpClient = result.AsyncState as TcpClient;
             if (result.IsCompleted && tcpClient != null)
             {
-                tcpClient.EndConnect(result);
+                // A refused or failed connect leaves the client unconnected: the failure message below.
+                try { tcpClient.EndConnect(result); } catch (SocketException) { }
                 if (tcpClient.Connected)
                 {
                     byte[] bytes = Encoding.ASCII.GetBytes("I am test string");
@@ -71,7 +73,8 @@ namespace CyraZo
             {
                 MessageBox.Show(string.Format("MsgTestConnectFailedWithIP".L(), IP, Port, "\n"), "TitleError".L(), MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            this.btnTestConnection.IsEnabled = true;
+            // This callback runs on a pool thread; the button belongs to the window's.
+            this.Dispatcher.Invoke(() => this.btnTestConnection.IsEnabled = true);
         }
 
         private void AddDevice_Click(object sender, RoutedEventArgs e)
