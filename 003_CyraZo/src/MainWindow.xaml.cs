@@ -72,6 +72,7 @@ namespace CyraZo
         private readonly Configs _configs;
         private readonly DeviceIOHandler _io;
         private ReceivingHandler _receiver;
+        private bool _raw;
         private DncHandler _dnc;
         private long _sent;
         private long _total;
@@ -233,8 +234,16 @@ namespace CyraZo
 
         private void RawStart_Click(object sender, RoutedEventArgs e) => Run(() => StartReceiving(null, true));
 
-        private void RawSend_Click(object sender, RoutedEventArgs e) =>
-            Run(() => _io.DirectlyWrite(Encoding.ASCII.GetBytes(textRawInput.Text)));
+        /// <summary>
+        /// Raw text goes out only while the raw receiving that RawStart_Click began runs, so it
+        /// stands behind the same licence check as that ReceivingHandler.
+        /// </summary>
+        private void RawSend_Click(object sender, RoutedEventArgs e) => Run(() =>
+        {
+            if (!_raw || _receiver == null || _io.Mode != TransmissionMode.Receiving || !_io.ReceivingEnable)
+                throw new InvalidOperationException("MsgTransferRefused".L());
+            _io.DirectlyWrite(Encoding.ASCII.GetBytes(textRawInput.Text));
+        });
 
         /// <summary>
         /// A new ReceivingHandler replaces the last; without a licence its constructor throws and
@@ -253,6 +262,7 @@ namespace CyraZo
             });
             receiver.OnRawDataReceivedEvent += text => Dispatcher.InvokeAsync(() => textRawReceived.AppendText(text));
             _receiver = receiver;
+            _raw = raw;
             Begin(TransmissionMode.Receiving);
             _io.TransStatus = TransmissionStatus.ReadyForReceive;
         }
