@@ -1,6 +1,6 @@
 // Stand-in for the InTheHand.BluetoothLE package (namespace InTheHand.Bluetooth), which no registry
 // serves here. It holds only the members 002_BluetoothManager calls. The radio and the LE devices come
-// from the JSON file named by BLUETOOTH_STANDIN (see shared/BLUETOOTH_STANDIN.md); a device's GATT link
+// from the JSON file named by BLUETOOTH_STANDIN (see the README's stand-ins section); a device's GATT link
 // is a TCP connection to 127.0.0.1:port, whose bytes are notifications on the device's read
 // characteristic and which takes the bytes written to its write characteristic.
 using System;
