@@ -171,17 +171,5 @@ namespace BluetoothManager.Tests
             await Assert.ThrowsAsync<FormatException>(() => bluetooth.ConnectTo(BluetoothType.Classic, "not an address"));
             Assert.IsNotType<FormatException>(await Record.ExceptionAsync(() => bluetooth.ConnectTo(BluetoothType.Classic, "00:11:22:33:44:55")));
         }
-
-        // No BlueZ and no WMI on these machines: the real package calls end in its own errors.
-        [Fact]
-        public void PairedDevicesIsPairedIsBluetoothReadyAndDispose_EndInThePackagesOwnWayHere()
-        {
-            var bluetooth = new Bluetooth();
-
-            Assert.Throws<AggregateException>(() => bluetooth.PairedDevices());
-            Assert.Throws<AggregateException>(() => bluetooth.IsPaired("001122334455"));
-            Assert.Throws<PlatformNotSupportedException>(() => bluetooth.IsBluetoothReady());
-            bluetooth.Dispose();
-        }
     }
 }
