@@ -17,6 +17,7 @@ namespace Windows.Devices.Enumeration
     {
         Created,
         Started,
+        EnumerationCompleted,
         Stopped
     }
 
@@ -74,7 +75,10 @@ namespace Windows.Devices.Enumeration
 
         public event TypedEventHandler<DeviceWatcher, object> Stopped;
 
-        /// <summary>Reports each visible classic device of its pairing state once, on another thread.</summary>
+        /// <summary>
+        /// Reports each visible classic device of its pairing state once, on another thread; after
+        /// that first pass the watcher goes on as EnumerationCompleted until Stop.
+        /// </summary>
         public void Start()
         {
             Status = DeviceWatcherStatus.Started;
@@ -87,12 +91,22 @@ namespace Windows.Devices.Enumeration
                         Added?.Invoke(this, new DeviceInformation(entry));
                     }
                 }
+                lock (this)
+                {
+                    if (Status == DeviceWatcherStatus.Started)
+                    {
+                        Status = DeviceWatcherStatus.EnumerationCompleted;
+                    }
+                }
             });
         }
 
         public void Stop()
         {
-            Status = DeviceWatcherStatus.Stopped;
+            lock (this)
+            {
+                Status = DeviceWatcherStatus.Stopped;
+            }
             Task.Run(() => Stopped?.Invoke(this, null));
         }
     }

@@ -166,6 +166,8 @@ namespace BluetoothFramework.Tests
             manager.OnScanStatusChangedEventHandler += (_, status) => statuses.Add(status);
             manager.Scan(60000);
             Assert.True(statuses.TryTake(out _, 5000));
+            // The watchers finish their first pass and go on watching.
+            Thread.Sleep(500);
 
             manager.StopScan();
 

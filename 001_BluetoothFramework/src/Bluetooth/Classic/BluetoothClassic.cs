@@ -96,12 +96,15 @@ namespace BluetoothFramework.Bluetooth.Classic
                     {
                         var device = info.GetResults();
                         // A device seen by both watchers, or seen again, passes this check only
-                        // the first time.
-                        if (address.Contains(device.BluetoothAddress))
+                        // the first time; both watchers' callbacks run on pool threads.
+                        lock (address)
                         {
-                            return;
+                            if (address.Contains(device.BluetoothAddress))
+                            {
+                                return;
+                            }
+                            address.Add(device.BluetoothAddress);
                         }
-                        address.Add(device.BluetoothAddress);
                         OnDeviceFoundEvent?.Invoke(new DeviceClassic(device));
                     }
                 };
@@ -111,15 +114,19 @@ namespace BluetoothFramework.Bluetooth.Classic
         /// <summary>
         /// Timeout is in milliseconds; the default 20000 is 20 s. A value of 0 or less scans until
         /// StopScan. Returns false if a scan is already running, judged by the unpaired watcher
-        /// alone.
+        /// alone: Started, or EnumerationCompleted once its first pass is done.
         /// </summary>
         public bool StartScan(int timeout = 20000)
         {
-            if (_unpairedWatcher.Status == DeviceWatcherStatus.Started)
+            if (_unpairedWatcher.Status == DeviceWatcherStatus.Started
+                || _unpairedWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
             {
                 return false;
             }
-            address.Clear();
+            lock (address)
+            {
+                address.Clear();
+            }
             // Drops any earlier timer so only one timeout is ever pending.
             if (_timeoutTimer != null)
             {
@@ -146,7 +153,8 @@ namespace BluetoothFramework.Bluetooth.Classic
         /// </summary>
         public void StopScan()
         {
-            if (_unpairedWatcher.Status != DeviceWatcherStatus.Started)
+            if (_unpairedWatcher.Status != DeviceWatcherStatus.Started
+                && _unpairedWatcher.Status != DeviceWatcherStatus.EnumerationCompleted)
             {
                 return;
             }
@@ -168,7 +176,8 @@ namespace BluetoothFramework.Bluetooth.Classic
         /// </summary>
         private void _timeoutTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (_unpairedWatcher.Status != DeviceWatcherStatus.Started)
+            if (_unpairedWatcher.Status != DeviceWatcherStatus.Started
+                && _unpairedWatcher.Status != DeviceWatcherStatus.EnumerationCompleted)
             {
                 return;
             }
