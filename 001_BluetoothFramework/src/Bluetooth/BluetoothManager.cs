@@ -54,7 +54,8 @@ namespace BluetoothFramework.Bluetooth
 
         /// <summary>
         /// Addresses already reported in the current scan, shared by both scanners, so a device
-        /// seen as both LE and classic is reported only once.
+        /// seen as both LE and classic is reported only once. Both report on their own threads, so
+        /// it is used under its lock.
         /// </summary>
         private readonly HashSet<ulong> address = new HashSet<ulong>();
 
@@ -85,12 +86,15 @@ namespace BluetoothFramework.Bluetooth
                 return;
             }
 
-            if (address.Contains(device.Address))
+            lock (address)
             {
-                return;
-            }
+                if (address.Contains(device.Address))
+                {
+                    return;
+                }
 
-            address.Add(device.Address);
+                address.Add(device.Address);
+            }
             OnOnDeviceFoundEventHandler(device);
         }
 
@@ -101,12 +105,15 @@ namespace BluetoothFramework.Bluetooth
                 return;
             }
 
-            if (address.Contains(device.Address))
+            lock (address)
             {
-                return;
-            }
+                if (address.Contains(device.Address))
+                {
+                    return;
+                }
 
-            address.Add(device.Address);
+                address.Add(device.Address);
+            }
             OnOnDeviceFoundEventHandler(device);
         }
 
@@ -121,7 +128,10 @@ namespace BluetoothFramework.Bluetooth
         public void Scan(int timeout)
         {
             // Clears the shared list so every device is reported again in a new scan.
-            address.Clear();
+            lock (address)
+            {
+                address.Clear();
+            }
             BluetoothLe.StartScan(timeout);
             BluetoothClassic.StartScan(timeout);
         }

@@ -52,18 +52,23 @@ namespace BluetoothFramework.Bluetooth.LE
                 {
                     if (info.GetResults() != null)
                     {
-                        var device = info.GetResults();
+                        // DeviceLE keeps only the name and address, so the looked-up device is let go.
+                        using var device = info.GetResults();
                         if (string.IsNullOrEmpty(device.Name))
                         {
                             return;
                         }
 
-                        if (address.Contains(device.BluetoothAddress))
+                        // Lookups complete on pool threads, several at once.
+                        lock (address)
                         {
-                            return;
-                        }
+                            if (address.Contains(device.BluetoothAddress))
+                            {
+                                return;
+                            }
 
-                        address.Add(device.BluetoothAddress);
+                            address.Add(device.BluetoothAddress);
+                        }
                         OnDeviceFoundEvent?.Invoke(new DeviceLE(device));
                     }
                 }
@@ -81,7 +86,10 @@ namespace BluetoothFramework.Bluetooth.LE
                 return false;
             }
 
-            address.Clear();
+            lock (address)
+            {
+                address.Clear();
+            }
             // Drops a timer left over from an earlier scan so it cannot stop this new one early.
             if (_timeoutTimer != null)
             {
