@@ -274,6 +274,8 @@ namespace BluetoothFramework.Tests
         {
             Devices("on", Device(kind, "Dev"));
             var session = Discover("Dev");
+            var received = 0;
+            session.OnDataReceived += (_, data) => Interlocked.Increment(ref received);
 
             await Connect(session);
             session.Close();
@@ -282,7 +284,23 @@ namespace BluetoothFramework.Tests
             var link = await Connect(session);
             link.Close();
             Assert.True(Until(() => session.ConnectStatus == ConnectStatus.Disconnect));
+            Thread.Sleep(200);
+            Assert.Equal(0, received);
             session.Close();
+        }
+
+        [Theory]
+        [InlineData("le")]
+        [InlineData("classic")]
+        public void Connect_DeviceOutOfReach_EndsInError(string kind)
+        {
+            Devices("on", Device(kind, "Dev"));
+            var session = Discover("Dev");
+            Devices("on");
+
+            session.Connect();
+
+            Assert.True(Until(() => session.ConnectStatus == ConnectStatus.Error));
         }
     }
 }

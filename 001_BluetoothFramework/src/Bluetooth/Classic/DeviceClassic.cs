@@ -55,11 +55,11 @@ namespace BluetoothFramework.Bluetooth.Classic
 
         /// <summary>
         /// Step one of the connect chain: resolve the device, request access, find RFCOMM services,
-        /// open the socket. Each failure sets Error and closes.
+        /// open the socket. Each failure, a device out of reach included, sets Error and closes.
         /// </summary>
         private void OnDeviceResolved(IAsyncOperation<BluetoothDevice> info, AsyncStatus status)
         {
-            if (status == AsyncStatus.Completed)
+            if (status == AsyncStatus.Completed && info.GetResults() != null)
             {
                 _device = info.GetResults();
                 // Subscribed before access is requested so link changes during the rest of the
@@ -200,8 +200,8 @@ namespace BluetoothFramework.Bluetooth.Classic
         }
 
         /// <summary>
-        /// Re-arms itself after every load, whether it succeeded or not. It stops only once Close
-        /// has cleared the reader.
+        /// Re-arms itself after every load that brought bytes. A failed load, a load of none at the
+        /// end of the stream, or Close clearing the reader ends it.
         /// </summary>
         private void ReadDataAsync()
         {
@@ -213,26 +213,27 @@ namespace BluetoothFramework.Bluetooth.Classic
             {
                 _dataReader.LoadAsync(256).Completed = (info, status) =>
                 {
-                    if (status == AsyncStatus.Completed)
+                    if (status == AsyncStatus.Completed && info.GetResults() > 0)
                     {
                         ReceiveHandler(info.GetResults());
+                        ReadDataAsync();
                     }
-                    ReadDataAsync();
                 };
             }
             catch (Exception)
             {
+                // A reader that cannot load fails the link, as each failure of the connect chain does.
                 if (_dataReader != null)
                 {
-                    ReadDataAsync();
+                    InternalOnConnectStatusChanged(ConnectStatus.Error);
+                    Close();
                 }
             }
         }
 
         private void ReceiveHandler(uint length)
         {
-            // Length is the number of bytes just loaded, at most 256. A zero-byte load still
-            // raises an empty array.
+            // Length is the number of bytes just loaded, 1 to 256.
             var data = new byte[length];
             _dataReader.ReadBytes(data);
             OnDataReceived?.Invoke(this, data);

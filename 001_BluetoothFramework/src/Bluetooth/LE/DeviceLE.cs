@@ -70,6 +70,11 @@ namespace BluetoothFramework.Bluetooth.LE
         /// </summary>
         private readonly ManualResetEventSlim _writePauseHandler = new ManualResetEventSlim(false);
 
+        /// <summary>
+        /// Counts writes, so a write that completes after its caller timed out cannot release a later one.
+        /// </summary>
+        private int _writeCount;
+
         public void Connect()
         {
             // Status reports are suppressed when unchanged, so calling this and FindService both
@@ -79,7 +84,8 @@ namespace BluetoothFramework.Bluetooth.LE
 
             BluetoothLEDevice.FromBluetoothAddressAsync(Address).Completed = (info, status) =>
             {
-                if (status == Windows.Foundation.AsyncStatus.Completed)
+                // A device out of reach resolves to null, which is an Error as a failed lookup is.
+                if (status == Windows.Foundation.AsyncStatus.Completed && info.GetResults() != null)
                 {
                     _device = info.GetResults();
                     _device.ConnectionStatusChanged += Device_ConnectionStatusChanged;
@@ -286,6 +292,7 @@ namespace BluetoothFramework.Bluetooth.LE
             {
                 return false;
             }
+            var write = Interlocked.Increment(ref _writeCount);
 
             WriteChar.WriteValueWithResultAsync(buffer, writeOption).Completed = (info, status) =>
             {
@@ -294,9 +301,9 @@ namespace BluetoothFramework.Bluetooth.LE
                     writeResult = info.GetResults().Status;
                 }
 
-                // After close the signal is not set; the waiting caller then times out or sees
-                // _isClose.
-                if (_isClose)
+                // After close, or once a later write waits, the signal is not set; the waiting caller
+                // then times out or sees _isClose.
+                if (_isClose || write != _writeCount)
                 {
                     return;
                 }
