@@ -15,16 +15,15 @@ using System.Management;
 namespace BluetoothManager
 {
     /// <summary>
-    /// Entry point for scanning, pairing and connecting. One classic client is shared by scanning,
-    /// pairing queries and every classic connection this object opens.
+    /// Entry point for scanning, pairing and connecting. One classic client serves scanning and
+    /// pairing queries; each classic connection opens its own, as a client holds one socket.
     /// </summary>
     public class Bluetooth
     {
         private readonly BluetoothClient _classicClient = new BluetoothClient();
 
         /// <summary>
-        /// Disposing the shared classic client also ends any ClassicClient built on it, since they
-        /// use the same instance.
+        /// Disposes the scanning client; a ClassicClient keeps its own client until it is closed.
         /// </summary>
         public void Dispose()
         {
@@ -95,6 +94,7 @@ namespace BluetoothManager
             {
                 case BluetoothType.Classic:
                     var classicDevice = new BluetoothDeviceInfo(BluetoothAddress.Parse(id));
+                    var classicClient = new BluetoothClient();
 
                     await Task.Run(() =>
                     {
@@ -107,21 +107,21 @@ namespace BluetoothManager
                             BluetoothSecurity.PairRequest(classicDevice.DeviceAddress, "1234");
                         }
 
-                        _classicClient.Connect(classicDevice.DeviceAddress, BluetoothService.SerialPort);
+                        classicClient.Connect(classicDevice.DeviceAddress, BluetoothService.SerialPort);
                         // Socket buffer sizes are set only after Connect, because the underlying
                         // socket exists only then.
-                        _classicClient.Client.SendBufferSize = 2;
-                        _classicClient.Client.ReceiveBufferSize = 5;
+                        classicClient.Client.SendBufferSize = 2;
+                        classicClient.Client.ReceiveBufferSize = 5;
                     });
 
                     
                     // Connect runs on a worker thread; the connected state is read afterwards to
-                    // decide whether to wrap the shared client.
-                    if (!_classicClient.Connected)
+                    // decide whether to wrap the client.
+                    if (!classicClient.Connected)
                     {
                         return null;
                     }
-                    return new ClassicClient(classicDevice, _classicClient);
+                    return new ClassicClient(classicDevice, classicClient);
                 case BluetoothType.Ble:
                     return await BleConnect(id);
                 default:
@@ -217,11 +217,13 @@ namespace BluetoothManager
             }
             catch (Exception e)
             {
+                device.Gatt.Disconnect();
                 return null;
             }
 
-            // Reached when no service offered both characteristics; the GATT connection is left
-            // open here.
+            // Reached when no service offered both characteristics; the GATT connection goes
+            // with it.
+            device.Gatt.Disconnect();
             return null;
         }
         
@@ -246,8 +248,9 @@ namespace BluetoothManager
         {
             // Treats the adapter as ready when any PnP device is bound to the BthLEEnum service,
             // queried through WMI.
-            var searcher = new ManagementObjectSearcher(new SelectQuery("SELECT DeviceId FROM Win32_PnPEntity WHERE service='BthLEEnum'"));
-            return searcher.Get().Count > 0;
+            using var searcher = new ManagementObjectSearcher(new SelectQuery("SELECT DeviceId FROM Win32_PnPEntity WHERE service='BthLEEnum'"));
+            using var devices = searcher.Get();
+            return devices.Count > 0;
         }
     }
 }

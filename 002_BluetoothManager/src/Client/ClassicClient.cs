@@ -130,7 +130,7 @@ namespace BluetoothManager.Client
 
         public bool Write(byte[] data)
         {
-            if (this._client == null)
+            if (this._client == null || this.isClosed)
             {
                 return false;
             }

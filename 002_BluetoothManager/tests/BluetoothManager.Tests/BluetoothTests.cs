@@ -115,6 +115,11 @@ namespace BluetoothManager.Tests
                 Assert.Equal("ok", Encoding.ASCII.GetString(await received.Task.WaitAsync(Wait)));
                 client.Close();
             }
+            else if (accept.Wait(1000))
+            {
+                // A device reached but offering no layout is let go.
+                Assert.Equal(0, await (await accept).GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(Wait));
+            }
             listener.Stop();
         }
 
