@@ -326,13 +326,6 @@ namespace CyraZo.DeviceIO
                 // its delays recomputed.
                 while (!isClose && !reloadCondigs)
                 {
-                    // DNC always runs at full speed, whatever speed rate is configured.
-                    if (Mode == TransmissionMode.DNC)
-                        speedRate = 100;
-                    // Per-block pause in ms, at 11 bits per byte scaled by the speed percentage.
-                    // At 9600 baud and 50%, 9600 * 50 / 1100 = 436 bytes per second, so 8000 / 436
-                    // = 18 ms for an 8-byte block.
-                    var sleepTime = blockSize * 1000 / (baudRate * speedRate / 1100) - transferTime + extraDelay;
                     try
                     {
                         _isConnectLocker.WaitOne();
@@ -370,6 +363,13 @@ namespace CyraZo.DeviceIO
                                 if (Mode != TransmissionMode.DNC)
                                     TransStatus = TransmissionStatus.None;
                                 _isSendingLocker.Reset();
+                                // A Write between the failed dequeue and the reset would lose its
+                                // signal; its item and its own empty-queue event are kept.
+                                if (!_writeQueue.IsEmpty)
+                                {
+                                    startSending = true;
+                                    _isSendingLocker.Set();
+                                }
                                 OnWriteQueueEmpty?.Invoke();
                             }
 
@@ -378,6 +378,13 @@ namespace CyraZo.DeviceIO
                         }
 
                         var isEnd = queueData.IsEnd;
+                        // DNC always runs at full speed, whatever speed rate is configured. The
+                        // mode is read for each item, so a transfer after DNC keeps its own rate.
+                        var rate = Mode == TransmissionMode.DNC ? 100 : speedRate;
+                        // Per-block pause in ms, at 11 bits per byte scaled by the speed percentage.
+                        // At 9600 baud and 50%, 9600 * 50 / 1100 = 436 bytes per second, so 8000 / 436
+                        // = 18 ms for an 8-byte block.
+                        var sleepTime = blockSize * 1000 / (baudRate * rate / 1100) - transferTime + extraDelay;
                         var stream = new MemoryStream(queueData.Data);
                         stream.Position = 0;
                         stream.Seek(0, SeekOrigin.Begin);

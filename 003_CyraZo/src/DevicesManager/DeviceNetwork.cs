@@ -54,10 +54,10 @@ namespace CyraZo.DevicesManager
             ReporterLogger.Info("Connect");
             try
             {
-                DeviceStatus = DeviceStatus.Connecting;
                 // Closes any earlier client first. Close sets the status to Disconnect, and the
-                // change handlers fire before the new attempt starts.
+                // change handlers fire before the new attempt reports Connecting.
                 Dispose();
+                DeviceStatus = DeviceStatus.Connecting;
                 _client = new TcpClient();
                 // Completion comes back on a thread-pool thread, so status events from
                 // EndTcpConnect are raised off the caller's thread.
@@ -82,7 +82,9 @@ namespace CyraZo.DevicesManager
                 }
                 catch (Exception e)
                 {
-                    DeviceStatus = DeviceStatus.Disconnect;
+                    // A client that a later Connect closed leaves the newer attempt's status alone.
+                    if (client == _client)
+                        DeviceStatus = DeviceStatus.Disconnect;
                     ReporterLogger.Error(e);
                     return;
                 }

@@ -27,7 +27,12 @@ namespace CyraZo.Tests
         [Fact]
         public void NetworkLink_ConnectsWritesHoldsOnXoffAndCloses()
         {
-            TestEnvironment.Settings();
+            // 2400 baud at 50 %: 73 ms after each 8-byte block, 36 ms at full speed.
+            TestEnvironment.Settings(m =>
+            {
+                m.BaudRateIndex = 1;
+                m.SendSpeedIndex = 3;
+            });
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var statuses = new ConcurrentQueue<DeviceStatus>();
@@ -53,7 +58,7 @@ namespace CyraZo.Tests
             }
 
             Until(() => statuses.LastOrDefault() == DeviceStatus.Connected);
-            Assert.Contains(DeviceStatus.Connecting, statuses);
+            Assert.Equal(DeviceStatus.Connecting, statuses.Reverse().ElementAt(1));
 
             io.Write(0, false, false, Encoding.ASCII.GetBytes("G1\r\n"));
             Arrives("G1\r\n");
@@ -74,6 +79,17 @@ namespace CyraZo.Tests
             stream.WriteByte(0x11);
             Arrives("G3\r\n");
             Until(() => emptied == 2);
+
+            // After DNC, which runs at full speed, a transfer keeps its own speed rate.
+            io.Mode = TransmissionMode.DNC;
+            io.Write(3, false, false, Encoding.ASCII.GetBytes("G4\r\n"));
+            Arrives("G4\r\n");
+            Until(() => emptied == 3);
+            io.Mode = TransmissionMode.Sending;
+            var watch = Stopwatch.StartNew();
+            io.Write(4, false, false, Encoding.ASCII.GetBytes(new string('G', 160)));
+            Arrives(new string('G', 160));
+            Assert.True(watch.ElapsedMilliseconds > 1000, watch.ElapsedMilliseconds + " ms");
 
             io.Close();
             Assert.Equal(DeviceStatus.Disconnect, statuses.Last());
