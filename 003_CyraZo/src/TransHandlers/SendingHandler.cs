@@ -130,7 +130,11 @@ namespace CyraZo.TransHandlers
 
                 foreach (var code in SendCodes)
                 {
-                    var alreadyAppliedComment = (code.ONumber == 0);
+                    // The header search below runs only on a file whose header it will find; any
+                    // other file goes line by line, so it is never written raw.
+                    var alreadyAppliedComment = code.ONumber == 0 && Regex.IsMatch(
+                        File.ReadAllText(code.File.FullName, Encoding.Default),
+                        code.ResolveType == ResolveType.Okuma ? @"[O:]\d{1,}" : @"%\s+\(.+\)");
                     using (var file = new StreamReader(code.File.FullName, Encoding.Default))
                     {
                         while (!file.EndOfStream)

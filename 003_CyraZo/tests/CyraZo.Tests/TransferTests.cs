@@ -19,7 +19,7 @@ namespace CyraZo.Tests
             new SendingHandler(codes.ToList(), device, ResolveType.General).Data.ToArray();
 
         [Fact]
-        public void Send_TwoFilesGoOutFramedRenumberedAndReplaced()
+        public void Send_FilesGoOutFramedRenumberedAndReplaced()
         {
             TestEnvironment.Settings(m =>
             {
@@ -30,9 +30,10 @@ namespace CyraZo.Tests
 
             var data = Send(DeviceType.Network,
                 Code("%\r\nO1234(PART)\r\nG01 X1.\r\nM30\r\n%\r\n", 1234, 10),
-                Code("%\r\n(OLD)\r\nG00 X2.\r\nM30\r\n%\r\n", 0, 11, "NEW"));
+                Code("%\r\n(OLD)\r\nG00 X2.\r\nM30\r\n%\r\n", 0, 11, "NEW"),
+                Code("%\r\nG00 X3.\r\nM30\r\n%\r\n", 0, 12));
 
-            Assert.Equal("%\r\nO10(PART)\r\nG01 U1.\r\nM30\r\nO11(NEW)\r\nG00 U2.\r\nM30\r\n%", Encoding.ASCII.GetString(data));
+            Assert.Equal("%\r\nO10(PART)\r\nG01 U1.\r\nM30\r\nO11(NEW)\r\nG00 U2.\r\nM30\r\nG00 U3.\r\nM30\r\n%", Encoding.ASCII.GetString(data));
         }
 
         /// <summary>
