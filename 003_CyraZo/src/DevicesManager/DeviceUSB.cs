@@ -93,6 +93,7 @@ namespace CyraZo.DevicesManager
             {
                 ReporterLogger.Info("Stop");
                 watcher?.Stop();
+                watcher?.Dispose();
                 watcher = null;
             }
 
@@ -129,9 +130,18 @@ namespace CyraZo.DevicesManager
                     this.Sp.ReadTimeout = 1;
 
                     this.Sp.Handshake = Handshake.RequestToSend;
-                    this.Sp.BaseStream.Flush();
-                    this.Sp.DiscardInBuffer();
-                    this.Sp.DiscardOutBuffer();
+                    try
+                    {
+                        this.Sp.BaseStream.Flush();
+                        this.Sp.DiscardInBuffer();
+                        this.Sp.DiscardOutBuffer();
+                    }
+                    catch (Exception e)
+                    {
+                        // A flush that times out, as when the device no longer asserts CTS, still
+                        // closes the port below.
+                        ReporterLogger.Error(e);
+                    }
 
                     this.Sp.BaseStream.Close();
                     this.Sp.Close();
@@ -251,7 +261,8 @@ namespace CyraZo.DevicesManager
             }
             catch
             {
-                // ignored
+                // A read that cannot start, as after the device is unplugged, ends the link.
+                DeviceStatus = DeviceStatus.Disconnect;
             }
         }
 

@@ -119,15 +119,16 @@ namespace CyraZo.TransHandlers
             var dataList = new List<byte>(data);
             dataList.RemoveAll(x => x == 0);
             var dataTemp = dataList.ToArray();
+            // A byte failing the software parity check marks the program being received invalid.
             if (deviceType != DeviceType.RS232)
                 if (configs.SoftwareParityCheck)
                     switch (configs.Parity)
                     {
                         case 1:
-                            _parityTools.ParityCheckAndMask(ref dataTemp, dataTemp.Length, Parity.Odd);
+                            isCodeValid &= _parityTools.ParityCheckAndMask(ref dataTemp, dataTemp.Length, Parity.Odd);
                             break;
                         case 2:
-                            _parityTools.ParityCheckAndMask(ref dataTemp, dataTemp.Length, Parity.Even);
+                            isCodeValid &= _parityTools.ParityCheckAndMask(ref dataTemp, dataTemp.Length, Parity.Even);
                             break;
                     }
 
