@@ -41,9 +41,10 @@ namespace CyraZo
             {
                 MessageBox.Show("MsgCanNotReadConfigsFile".L(),
                     "TitleError".L(), MessageBoxButton.OK, MessageBoxImage.Error);
-                // Marked saved so the Close below skips the discard-changes prompt in OnClosing.
+                // Marked saved so the Close below skips the discard-changes prompt in OnClosing. The
+                // window closes once shown: closed here, the caller's ShowDialog would throw.
                 isSaved = true;
-                Close();
+                Loaded += (sender, args) => Close();
                 // Returning here leaves DataModel null and DataContext unset, so nothing after
                 // this point may run when the config cannot be read.
                 return;

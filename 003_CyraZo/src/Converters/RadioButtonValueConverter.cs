@@ -17,11 +17,12 @@ namespace CyraZo.Converters
         }
 
         /// <summary>
-        /// Returns the parameter, so the checked button writes its own number back.
+        /// Returns the parameter, so the checked button writes its own number back; the button
+        /// that becomes unchecked writes nothing.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return parameter;
+            return (bool)value ? parameter : Binding.DoNothing;
         }
     }
 }
