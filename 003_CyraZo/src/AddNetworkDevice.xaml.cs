@@ -37,14 +37,16 @@ namespace CyraZo
 
         private void Test_Click(object sender, RoutedEventArgs e)
         {
+            TcpClient tcpClient = null;
             try
             {
                 this.btnTestConnection.IsEnabled = false;
-                TcpClient tcpClient = new TcpClient();
+                tcpClient = new TcpClient();
                 tcpClient.BeginConnect(IP, Port, EndTcpConnect, tcpClient);
             }
             catch
             {
+                tcpClient?.Close();
                 MessageBox.Show(string.Format("MsgTestConnectFailedWithIP".L(), IP, Port, "\n"), "TitleError".L(), MessageBoxButton.OK, MessageBoxImage.Error);
                 this.btnTestConnection.IsEnabled = true;
             }
@@ -66,6 +68,7 @@ namespace CyraZo
                 }
                 else
                 {
+                    tcpClient.Close();
                     MessageBox.Show(string.Format("MsgTestConnectFailedWithIP".L(), IP, Port, "\n"), "TitleError".L(), MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -79,7 +82,7 @@ namespace CyraZo
 
         private void AddDevice_Click(object sender, RoutedEventArgs e)
         {
-            if (!Regex.IsMatch(IP, @"\b((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(?:(?<!\.)\b|\.)){4}"))
+            if (!Regex.IsMatch(IP, @"^((?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(?:(?<!\.)\b|\.)){4}(?<!\.)$"))
             {
                 MessageBox.Show($"{"MsgTypeTextError".L()}\n{IP}:{Port}", "TitleError".L(), MessageBoxButton.OK, MessageBoxImage.Error);
                 return;

@@ -110,7 +110,7 @@ namespace CyraZo
         {
             try
             {
-                Ping ping = new Ping();
+                using var ping = new Ping();
                 var  pr   = ping.Send("google.com");
                 return pr?.Status == IPStatus.Success;
             }

@@ -11,10 +11,11 @@ namespace CyraZo.Data
 
         /// <summary>
         /// Returns false only when the folder is missing. Later files with the same ID replace
-        /// earlier ones, and a bad file throws.
+        /// earlier ones, and a bad file throws. Rules of files no longer there are dropped.
         /// </summary>
         public static bool ReloadRules()
         {
+            ResolveRuleDictionary.Clear();
             var appDir = new DirectoryInfo(Path.Combine(Directory.GetParent(System.Reflection.Assembly.GetEntryAssembly().Location).FullName, "ResolveRules"));
             if (!appDir.Exists)
                 return false;

@@ -34,9 +34,9 @@ public class DncHandler : IDisposable
         }
         catch
         {
-            // On a failed open the reader stays null, so IsEOF reports false and reading later
-            // fails rather than ending.
+            // A file that cannot be opened is reported to the caller with its own error.
             Dispose();
+            throw;
         }
 
         ReporterLogger.Info("ctr");
