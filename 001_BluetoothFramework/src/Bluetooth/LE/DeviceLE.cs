@@ -287,12 +287,12 @@ namespace BluetoothFramework.Bluetooth.LE
 
             // Reset comes before the write starts, so a signal left over from an earlier write
             // cannot release this wait early.
+            var write = Interlocked.Increment(ref _writeCount);
             _writePauseHandler.Reset();
             if (_isClose)
             {
                 return false;
             }
-            var write = Interlocked.Increment(ref _writeCount);
 
             WriteChar.WriteValueWithResultAsync(buffer, writeOption).Completed = (info, status) =>
             {
