@@ -82,15 +82,15 @@ namespace BluetoothFramework.Bluetooth.Classic
             // Matches colon-separated hex pairs, for example "00:1A:7D:DA:71:13".
             var pattern = "([0-9a-fA-F]{1,2}:){5}[0-9a-fA-F]{1,2}";
 
-            var regex = Regex.Matches(args.Id, pattern);
+            var matches = Regex.Matches(args.Id, pattern);
 
             // Only the second address-shaped match in the id is used. Ids with fewer than two
             // matches are ignored.
-            if (regex.Count > 1)
+            if (matches.Count > 1)
             {
                 // "00:1A:7D:DA:71:13" becomes "001A7DDA7113" and is parsed as base 16 into the
                 // ulong address.
-                BluetoothDevice.FromBluetoothAddressAsync(Convert.ToUInt64(regex[1].Value.Replace(":", ""), 16)).Completed = (info, status) =>
+                BluetoothDevice.FromBluetoothAddressAsync(Convert.ToUInt64(matches[1].Value.Replace(":", ""), 16)).Completed = (info, status) =>
                 {
                     if (status == AsyncStatus.Completed && info.GetResults() != null)
                     {

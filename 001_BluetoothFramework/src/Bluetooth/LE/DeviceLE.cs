@@ -180,7 +180,7 @@ namespace BluetoothFramework.Bluetooth.LE
                         var selectedCharId = charId.Where(id => service.Uuid.CompareTo(Guid.Parse(id.ServiceId)) == 0);
                         foreach (var selectedIds in selectedCharId)
                         {
-                            FindCar(service, selectedIds);
+                            FindChar(service, selectedIds);
                             GattService = service;
                             // Only the first matching profile is used for each service.
                             break;
@@ -203,7 +203,7 @@ namespace BluetoothFramework.Bluetooth.LE
             };
         }
 
-        private void FindCar(GattDeviceService service, CharId selectedIds)
+        private void FindChar(GattDeviceService service, CharId selectedIds)
         {
             service.GetCharacteristicsAsync().Completed = (info, status) =>
             {
