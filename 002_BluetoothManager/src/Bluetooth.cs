@@ -98,7 +98,6 @@ namespace BluetoothManager
 
                     await Task.Run(() =>
                     {
-                        var ep = new BluetoothEndPoint(classicDevice.DeviceAddress, BluetoothService.SerialPort);
                         if (!classicDevice.Authenticated)
                         {
                             // Pairs with a fixed PIN only when the device is not yet
@@ -144,7 +143,7 @@ namespace BluetoothManager
             // run and lookup tried once more.
             try
             {
-                var a = device.Id;
+                _ = device.Id;
             }
             catch (Exception e)
             {
@@ -157,7 +156,7 @@ namespace BluetoothManager
             // Second check: if the device is still unresolved after rescanning, give up.
             try
             {
-                var a = device.Id;
+                _ = device.Id;
             }
             catch (Exception e)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using BluetoothManager.Client.Info;
 using BluetoothManager.Data;
@@ -48,7 +49,7 @@ namespace BluetoothManager.Client
                 return false;
             }
             // Blocks with no timeout until the write with response completes.
-            this.WriteChar.WriteValueWithResponseAsync(data).Wait(-1);
+            this.WriteChar.WriteValueWithResponseAsync(data).Wait(Timeout.Infinite);
             return true;
         }
 

@@ -136,8 +136,8 @@ namespace BluetoothManager.Client
             }
 
             // Blocks until the bytes are written and flushed, without a timeout.
-            this.stream.WriteAsync(data, 0, data.Length).Wait(-1);
-            this.stream.FlushAsync().Wait(-1);
+            this.stream.WriteAsync(data, 0, data.Length).Wait(Timeout.Infinite);
+            this.stream.FlushAsync().Wait(Timeout.Infinite);
             return true;
         }
     }
