@@ -450,7 +450,6 @@ namespace CyraZo
         /// </summary>
         private bool CheckSettingValidation(out string errorMessage)
         {
-            var tmp = DataModel;
             try
             {
                 var used = new HashSet<byte>();
@@ -477,20 +476,20 @@ namespace CyraZo
                         exists.Add(c, b);
                 };
                 
-                if (tmp.EIA_Enable_Left_Brackets)
-                    addExistsFunc('[', tmp.EIA_Byte_Left_Brackets);
-                if (tmp.EIA_Enable_Right_Brackets)
-                    addExistsFunc(']', tmp.EIA_Byte_Right_Brackets);
-                if (tmp.EIA_Enable_Star)
-                    addExistsFunc('*', tmp.EIA_Byte_Star);
-                if (tmp.EIA_Enable_Equal)
-                    addExistsFunc('=', tmp.EIA_Byte_Equal);
-                if (tmp.EIA_Enable_Colon)
-                    addExistsFunc(':', tmp.EIA_Byte_Colon);
-                if (tmp.EIA_Enable_Dollar)
-                    addExistsFunc('$', tmp.EIA_Byte_Dollar);
-                if (tmp.EIA_Enable_Exclamation)
-                    addExistsFunc('!', tmp.EIA_Byte_Exclamation);
+                if (DataModel.EIA_Enable_Left_Brackets)
+                    addExistsFunc('[', DataModel.EIA_Byte_Left_Brackets);
+                if (DataModel.EIA_Enable_Right_Brackets)
+                    addExistsFunc(']', DataModel.EIA_Byte_Right_Brackets);
+                if (DataModel.EIA_Enable_Star)
+                    addExistsFunc('*', DataModel.EIA_Byte_Star);
+                if (DataModel.EIA_Enable_Equal)
+                    addExistsFunc('=', DataModel.EIA_Byte_Equal);
+                if (DataModel.EIA_Enable_Colon)
+                    addExistsFunc(':', DataModel.EIA_Byte_Colon);
+                if (DataModel.EIA_Enable_Dollar)
+                    addExistsFunc('$', DataModel.EIA_Byte_Dollar);
+                if (DataModel.EIA_Enable_Exclamation)
+                    addExistsFunc('!', DataModel.EIA_Byte_Exclamation);
 
                 if (exists.Count > 0)
                 {

@@ -17,9 +17,7 @@ namespace CyraZo.Converters
         {
             // Value must be a DeviceStatus, and a null parameter throws.
             var status = (DeviceStatus)value;
-            var t = parameter.ToString();
-
-            switch (t)
+            switch (parameter.ToString())
             {
                 case "1":
                     return status == DeviceStatus.DeviceNotFound || status == DeviceStatus.Disconnect ||

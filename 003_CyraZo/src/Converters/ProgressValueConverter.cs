@@ -11,7 +11,7 @@ namespace CyraZo.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Rounds a float to two decimals: 0.12345 gives 12.345 * 100 = 12, so 0.12.
-            return Math.Round((double)((float)value * 100f)) / 100d;
+            return Math.Round((float)value * 100f) / 100d;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

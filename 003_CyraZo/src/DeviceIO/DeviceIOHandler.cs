@@ -20,8 +20,8 @@ namespace CyraZo.DeviceIO
         private Thread _writeThread;
         private bool isAbort;
         private bool isClose;
-        private bool reloadCondigs;
-        private Configs s;
+        private bool reloadConfigs;
+        private Configs configs;
         private bool startSending;
 
         public DeviceStatus Status { get; private set; }
@@ -108,25 +108,25 @@ namespace CyraZo.DeviceIO
                         throw new Exception();
 
                     _waitDncFirstStartFlag = false;
-                    // -1 is read as no timeout; DNC writes may block indefinitely while the
-                    // machine holds the line.
-                    _deviceManager.SetReadTimeout(-1);
+                    // Timeout.Infinite is read as no timeout; DNC writes may block indefinitely
+                    // while the machine holds the line.
+                    _deviceManager.SetReadTimeout(Timeout.Infinite);
                     if (Mode == TransmissionMode.DNC)
-                        _deviceManager.SetWriteTimeout(-1);
+                        _deviceManager.SetWriteTimeout(Timeout.Infinite);
                     else
                         _deviceManager.SetWriteTimeout(5000);
 
                     isAbort = false;
                     // When waiting for the machine's first DC1, or in DNC mode, sending starts
                     // blocked until XON arrives.
-                    if (s.WaitSignalAtFirst || Mode == TransmissionMode.DNC)
+                    if (configs.WaitSignalAtFirst || Mode == TransmissionMode.DNC)
                     {
                         if (_deviceManager.SupportFlowControl)
                             _deviceManager.SetupFlowControl(FlowControlType.CTSRTS);
 
                         sendingFlowControl.Reset();
                         if (Mode == TransmissionMode.DNC)
-                            _waitDncFirstStartFlag = s.DncStartDelayMode == DncStartDelayMode.Delay;
+                            _waitDncFirstStartFlag = configs.DncStartDelayMode == DncStartDelayMode.Delay;
                     }
                     else
                     {
@@ -184,7 +184,7 @@ namespace CyraZo.DeviceIO
             switch (deviceType)
             {
                 case DeviceType.RS232:
-                    _deviceManager = new DeviceUSB(deviceData, s);
+                    _deviceManager = new DeviceUSB(deviceData, configs);
                     break;
                 case DeviceType.Network:
                     // Network data must be "host:port". Otherwise no manager is created and false
@@ -206,7 +206,7 @@ namespace CyraZo.DeviceIO
                 _deviceManager.OnDeviceStatusChanged -= _deviceManager_OnDeviceStatusChanged;
                 _deviceManager.OnDataReceived += _deviceManager_OnDataReceived;
                 _deviceManager.OnDeviceStatusChanged += _deviceManager_OnDeviceStatusChanged;
-                reloadCondigs = true;
+                reloadConfigs = true;
                 return true;
             }
 
@@ -233,10 +233,10 @@ namespace CyraZo.DeviceIO
                 {
                     // Also matches the XON/XOFF bytes with bit 7 set, so a parity bit on the
                     // character is tolerated.
-                    var oidx = Array.IndexOf(data, s.XOFFChar);
-                    if (oidx < 0) oidx = Array.IndexOf(data, (byte)(s.XOFFChar | 0x80));
-                    var nidx = Array.IndexOf(data, s.XONChar);
-                    if (nidx < 0) nidx = Array.IndexOf(data, (byte)(s.XONChar | 0x80));
+                    var oidx = Array.IndexOf(data, configs.XOFFChar);
+                    if (oidx < 0) oidx = Array.IndexOf(data, (byte)(configs.XOFFChar | 0x80));
+                    var nidx = Array.IndexOf(data, configs.XONChar);
+                    if (nidx < 0) nidx = Array.IndexOf(data, (byte)(configs.XONChar | 0x80));
 
                     // When both characters arrive in one chunk, the later one decides the state.
                     // -1 for a missing character makes this comparison work.
@@ -289,7 +289,7 @@ namespace CyraZo.DeviceIO
 
         public DeviceIOHandler()
         {
-            s = new Configs();
+            configs = new Configs();
             _writeThread = new Thread(WriteThreadHandler)
             {
                 IsBackground = true
@@ -302,7 +302,7 @@ namespace CyraZo.DeviceIO
             while (!isClose)
             {
                 // Block size and extra delay are re-read on each outer pass, which happens
-                // whenever reloadCondigs is set.
+                // whenever reloadConfigs is set.
                 var blockSize = 8;
                 var extraDelay = 0;
                 if (DeviceType == DeviceType.Bluetooth)
@@ -311,28 +311,28 @@ namespace CyraZo.DeviceIO
                     blockSize = 24;
                 }
 
-                var dncBlockDelay = s.DNCBlockDelay;
-                var dncMode = s.DNCMode;
-                var speedRate = s.SendSpeedRate;
-                var baudRate = s.BaudRate;
+                var dncBlockDelay = configs.DNCBlockDelay;
+                var dncMode = configs.DNCMode;
+                var speedRate = configs.SendSpeedRate;
+                var baudRate = configs.BaudRate;
                 var queueEmptyNotified = false;
                 // Integer division: at 9600 baud, 9600 / 11 = 872 bytes per second, so an 8-byte
                 // block gives 8 / 872 = 0. This stays 0 unless the baud rate is 88 or less.
                 var transferTime = blockSize / (baudRate / 11);
                 var buffer = new byte[blockSize];
-                reloadCondigs = false;
+                reloadConfigs = false;
 
-                // The inner loop exits when reloadCondigs is set, so a new device or config gets
+                // The inner loop exits when reloadConfigs is set, so a new device or config gets
                 // its delays recomputed.
-                while (!isClose && !reloadCondigs)
+                while (!isClose && !reloadConfigs)
                 {
                     try
                     {
                         _isConnectLocker.WaitOne();
-                        if (isClose || reloadCondigs)
+                        if (isClose || reloadConfigs)
                             break;
                         _isSendingLocker.WaitOne();
-                        if (isClose || reloadCondigs)
+                        if (isClose || reloadConfigs)
                             break;
 
                         // Blocks while XOFF is in effect, reporting WaitDC1 every 100 ms until XON
@@ -432,10 +432,10 @@ namespace CyraZo.DeviceIO
                                 {
                                     var stopwatch = new Stopwatch();
                                     stopwatch.Start();
-                                    for (var i = 0; i < s.DNCStartDelayTime; i++)
+                                    for (var i = 0; i < configs.DNCStartDelayTime; i++)
                                     {
                                         Thread.Sleep(5);
-                                        if (isAbort || isClose || stopwatch.ElapsedMilliseconds >= s.DNCStartDelayTime)
+                                        if (isAbort || isClose || stopwatch.ElapsedMilliseconds >= configs.DNCStartDelayTime)
                                             break;
                                     }
 

@@ -336,10 +336,8 @@ namespace CyraZo.DevicesManager
 
                     //  配置串列埠的其他設定
 
-                    var datab = _configs.DataBits;
-
                     Sp.BaudRate = _configs.BaudRate;
-                    Sp.DataBits = datab; // 資料位元
+                    Sp.DataBits = _configs.DataBits; // 資料位元
                     Sp.Parity = p; // 串列埠的Parity(同位檢查）
                     // Any StopBits value other than 1 means two stop bits.
                     Sp.StopBits = (_configs.StopBits == 1 ? StopBits.One : StopBits.Two); // 停止位元

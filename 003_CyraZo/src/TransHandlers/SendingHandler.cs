@@ -117,7 +117,7 @@ namespace CyraZo.TransHandlers
                 if (configs.TransZeroPrefix)
                 {
                     var headData = new byte[20];
-                    Array.Clear(headData, 0, 20);
+                    Array.Clear(headData, 0, headData.Length);
                     Data.Write(headData, 0, headData.Length);
                     Data.Flush();
                 }

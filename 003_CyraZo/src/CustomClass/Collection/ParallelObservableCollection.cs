@@ -41,10 +41,10 @@ namespace CyraZo.CustomClass.Collection
         /// <summary>
         /// Hides the base indexer; callers holding the base type bypass this lock.
         /// </summary>
-        public new T this[int b]
+        public new T this[int index]
         {
-            get { lock (_lock) { return base[b]; } }
-            set { lock (_lock) { base[b] = value; } }
+            get { lock (_lock) { return base[index]; } }
+            set { lock (_lock) { base[index] = value; } }
         }
     }
 }
